@@ -1378,7 +1378,7 @@ public sealed class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(ShowConnectHint));
         StatusText = _vpn.State switch
         {
-            VpnState.Disabled => "Отключено",
+            VpnState.Disconnected => "Отключено",
             VpnState.Connecting => "Подключение…",
             VpnState.Verifying => "Проверка туннеля…",
             VpnState.Connected => "Подключено · " + CleanServerName(_vpn.Current),

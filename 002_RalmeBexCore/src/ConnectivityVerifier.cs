@@ -10,7 +10,8 @@ namespace RalmeBex.Core;
 /// </summary>
 public sealed class ConnectivityVerifier : IDisposable
 {
-    private const string TracePrimary = "https://1.1.1.1/cdn-cgi/trace";
+    private static readonly string TracePrimary =
+        Environment.GetEnvironmentVariable("RALMEBEX_TRACE_URL") ?? "https://1.1.1.1/cdn-cgi/trace";
     private const string TraceFallback = "https://www.cloudflare.com/cdn-cgi/trace";
     private const string PlainFallback = "https://api.ipify.org";
     private readonly HttpClient _viaProxy;

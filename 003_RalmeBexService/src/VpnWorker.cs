@@ -76,6 +76,10 @@ public sealed class VpnWorker : BackgroundService
 
     private static NamedPipeServerStream CreatePipe()
     {
+        // Pipe ACLs exist only on Windows; elsewhere the same pipe is made without one.
+        if (!OperatingSystem.IsWindows())
+            return new NamedPipeServerStream("RalmeBexService", PipeDirection.InOut, 4,
+                PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096);
         var sec = new PipeSecurity();
         sec.AddAccessRule(new PipeAccessRule(
             new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),

@@ -40,7 +40,7 @@ public sealed class UpdateChecker : IDisposable
 
     /// <summary>Injectable handler keeps the HTTP side testable without a network.</summary>
     public UpdateChecker(HttpMessageHandler? handler = null,
-        string manifestUrl = ManifestUrl, string releaseApi = ReleaseApi)
+        string manifestUrl = ManifestUrl, string releaseApiUrl = ReleaseApi)
     {
         _http = handler is null ? new HttpClient() : new HttpClient(handler);
         _http.Timeout = TimeSpan.FromSeconds(20);
@@ -48,7 +48,7 @@ public sealed class UpdateChecker : IDisposable
         _http.DefaultRequestHeaders.Accept.ParseAdd("application/json, application/vnd.github+json");
         _http.DefaultRequestHeaders.CacheControl = new CacheControlHeaderValue { NoCache = true, NoStore = true };
         _manifestUrl = manifestUrl;
-        _releaseApi = releaseApi;
+        _releaseApi = releaseApiUrl;
     }
 
     /// <summary>Returns the update, or null when installed is current.</summary>
