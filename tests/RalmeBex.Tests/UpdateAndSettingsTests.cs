@@ -8,18 +8,12 @@ namespace RalmeBex.Tests;
 
 public sealed class UpdateAndSettingsTests
 {
-    private sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(answer(request));
-    }
-
     private static HttpResponseMessage Ok(string body) => new(HttpStatusCode.OK) { Content = new StringContent(body) };
 
     [Fact]
     public async Task UpdateChecker_BrokenManifest_FallsBackToRelease()
     {
-        using var checker = new UpdateChecker(new Handler(req => req.RequestUri!.Host == "manifest.example"
+        using var checker = new UpdateChecker(new AnswerHandler(req => req.RequestUri!.Host == "manifest.example"
                 ? Ok("{ not json")
                 : Ok("""
                     {"name":"RalmeBex 1.2.3","html_url":"https://rel.example/page","assets":[
@@ -38,7 +32,7 @@ public sealed class UpdateAndSettingsTests
     public async Task UpdateChecker_Download_ChecksSha256()
     {
         var payload = Encoding.ASCII.GetBytes("installer bytes");
-        using var checker = new UpdateChecker(new Handler(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(payload) }));
+        using var checker = new UpdateChecker(new AnswerHandler(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(payload) }));
         var good = new UpdateInfo
         {
             Version = new Version(9, 9, 9, 1), DownloadUrl = "https://rel.example/a.exe", ReleaseUrl = "",
