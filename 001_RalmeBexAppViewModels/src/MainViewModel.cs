@@ -217,9 +217,9 @@ public sealed class MainViewModel : ObservableObject
         if (lastId != null)
         {
             var match = System.Linq.Enumerable.FirstOrDefault(Servers, s => s.Profile.Id == lastId);
-            // The saved server is restored only if it is still present. Otherwise the choice made
-            // during the refresh stays.
-            if (match != null) SelectedServer = match;
+            // The saved server is restored only if it is still present and selectable. Otherwise the
+            // choice made during the refresh stays.
+            if (match != null && match.IsSelectable) SelectedServer = match;
         }
 
         // Авто-подключение.

@@ -33,20 +33,21 @@ internal static class ServiceInstaller
     {
         string exe = Environment.ProcessPath
             ?? throw new InvalidOperationException("no exe path");
-        Sc("create", Name, "binPath=", exe, "start=", "auto", "DisplayName=", "RalmeBex Service");
+        int rc = Sc("create", Name, "binPath=", exe, "start=", "auto", "DisplayName=", "RalmeBex Service");
         Sc("description", Name, "Поднимает VPN-туннель Rebirth (TUN, маршрутизация).");
-        Sc("start", Name);
-        return 0;
+        int started = Sc("start", Name);
+        return rc != 0 ? rc : started;
     }
 
     public static int Uninstall()
     {
+        // stop не проходит, если служба не запущена; результат решает delete.
         Sc("stop", Name);
-        Sc("delete", Name);
-        return 0;
+        return Sc("delete", Name);
     }
 
-    private static void Sc(params string[] args)
+    /// <summary>Код выхода sc.exe; 1 — если он не запустился или не завершился за 15 с.</summary>
+    private static int Sc(params string[] args)
     {
         var psi = new System.Diagnostics.ProcessStartInfo("sc.exe")
         {
@@ -56,11 +57,13 @@ internal static class ServiceInstaller
         foreach (string a in args) psi.ArgumentList.Add(a);
         try
         {
-            var p = System.Diagnostics.Process.Start(psi);
-            p?.WaitForExit(15000);
+            using var p = System.Diagnostics.Process.Start(psi);
+            return p is not null && p.WaitForExit(15000) ? p.ExitCode : 1;
         }
-        catch
+        catch (Exception ex)
         {
+            Console.Error.WriteLine($"sc.exe: {ex.Message}");
+            return 1;
         }
     }
 }

@@ -21,6 +21,8 @@ public sealed class ConfigBuilderTests
         Assert.True((bool)all["inbounds"]![0]!["strict_route"]!);
         Assert.Equal("proxy", (string?)all["dns"]!["servers"]![0]!["detour"]);
         Assert.DoesNotContain(all["route"]!["rules"]!.AsArray(), r => r!["process_name"] is { } p && Strings(p).Contains("Telegram.exe"));
+        var noDns = Json(new SingBoxConfigBuilder { DnsServers = [] }.Build());
+        Assert.Equal((string?)noDns["route"]!["default_domain_resolver"]!["server"], (string?)noDns["dns"]!["servers"]![0]!["tag"]);
 
         var exclude = Json(new SingBoxConfigBuilder { SplitTunnel = Split(SplitTunnelMode.BypassListed) }.Build());
         var excludeRule = exclude["route"]!["rules"]!.AsArray().Last()!;

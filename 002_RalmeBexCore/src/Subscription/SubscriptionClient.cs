@@ -32,7 +32,7 @@ public sealed class SubscriptionClient : IDisposable
     public string UserAgent { get; set; } = "Happ/1.11.0";
     public bool SendDeviceHeaders { get; set; } = true;
     public string DeviceOs { get; set; } = "Windows";
-    public string DeviceOsVersion { get; set; } = Environment.OSVersion.Version.Major >= 10 ? "11" : "10";
+    public string DeviceOsVersion { get; set; } = Environment.OSVersion.Version.Build >= 22000 ? "11" : "10";
     public string DeviceModel { get; set; } = "RalmeBex-PC";
 
     public SubscriptionClient(HttpMessageHandler? handler = null)
@@ -94,7 +94,7 @@ public sealed class SubscriptionClient : IDisposable
                     return r;
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 lastError = ex;
             }

@@ -264,7 +264,8 @@ public sealed class SingBoxConfigBuilder
     /// <summary>
     /// UDP-DNS-серверы dns-0, dns-1, …. В обычном режиме они идут через proxy; при
     /// «только эти через VPN» и в блок-режиме — напрямую. При «только эти через VPN»
-    /// (не в блок-режиме) добавляется dns-proxy через proxy.
+    /// (не в блок-режиме) добавляется dns-proxy через proxy. Пустой список — один 1.1.1.1,
+    /// чтобы dns-0 из route.default_domain_resolver существовал.
     /// </summary>
     private JsonArray BuildDnsServers()
     {
@@ -275,7 +276,7 @@ public sealed class SingBoxConfigBuilder
             directOnly = true;
         var servers = new JsonArray();
         var i = 0;
-        foreach (var d in DnsServers)
+        foreach (var d in DnsServers.Length > 0 ? DnsServers : new[] { "1.1.1.1" })
         {
             var obj = new JsonObject
             {

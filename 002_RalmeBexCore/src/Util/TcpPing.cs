@@ -20,7 +20,8 @@ public static class TcpPing
             var winner = await Task.WhenAny(connect, Task.Delay(timeoutMs));
             if (winner != connect || !client.Connected) return 0;
             sw.Stop();
-            return (int)sw.ElapsedMilliseconds;
+            // Under a millisecond still counts as measured, so it is reported as 1 and not 0.
+            return Math.Max(1, (int)sw.ElapsedMilliseconds);
         }
         catch
         {
