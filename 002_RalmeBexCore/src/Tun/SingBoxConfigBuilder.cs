@@ -274,9 +274,10 @@ public sealed class SingBoxConfigBuilder
         bool directOnly = SplitTunnel?.Mode == SplitTunnelMode.OnlyTheseViaVpn;
         if (BlockMode)
             directOnly = true;
+        var dnsServers = DnsServers.Length > 0 ? DnsServers : new[] { "1.1.1.1" };
         var servers = new JsonArray();
         var i = 0;
-        foreach (var d in DnsServers.Length > 0 ? DnsServers : new[] { "1.1.1.1" })
+        foreach (var d in dnsServers)
         {
             var obj = new JsonObject
             {
@@ -293,7 +294,7 @@ public sealed class SingBoxConfigBuilder
             {
                 ["tag"] = "dns-proxy",
                 ["type"] = "udp",
-                ["server"] = DnsServers.Length > 0 ? DnsServers[0] : "1.1.1.1",
+                ["server"] = dnsServers[0],
                 ["detour"] = "proxy"
             });
         }
