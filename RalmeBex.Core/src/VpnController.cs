@@ -37,7 +37,7 @@ public sealed class VpnController : IVpnController, IDisposable {
     public VpnState State { get; private set; } = VpnState.Disconnected;
     public ServerProfile? Current { get; private set; }
 
-    /// <summary>Внешний IP сервера по результату проверки при подключении (тест #9). null — до проверки/при её провале.</summary>
+    /// <summary>Внешний IP сервера по результату проверки при подключении. null — до проверки/при её провале.</summary>
     public string? EgressIp { get; private set; }
 
     /// <summary>
@@ -138,7 +138,7 @@ public sealed class VpnController : IVpnController, IDisposable {
                 var cfg = b.Build(server);
                 string cfgPath = Path.Combine(_workDir, "xray.config.json");
                 await File.WriteAllTextAsync(cfgPath, cfg, ct);
-                // если применили роутинг из подписки, это нужно видеть в журнале (тест #5/#6)
+                // если применили роутинг из подписки, это нужно видеть в журнале
                 if (b.UsedSubscriptionRouting) Step("применён роутинг из подписки (geosite/geoip)");
                 // The old xray is stopped before the new one starts because both bind the same
                 // SOCKS, HTTP and API ports.
@@ -204,7 +204,7 @@ public sealed class VpnController : IVpnController, IDisposable {
             if (!newSb.IsRunning)
                 throw new InvalidOperationException("sing-box TUN не запустился (нужны права администратора / wintun.dll рядом с sing-box.exe — см. журнал)");
 
-            // === ТЕСТ #9: VPN считается подключённым ТОЛЬКО если сервер реально пропускает трафик ===
+            // VPN считается подключённым ТОЛЬКО если сервер реально пропускает трафик
             SetState(VpnState.Verifying);
             using (var verifier = new ConnectivityVerifier(HttpPort)) {
                 string? ip = await verifier.WaitProxyReachableAsync(TimeSpan.FromSeconds(10), Log, ct);
