@@ -32,7 +32,7 @@ public sealed class VpnController : IVpnController, IDisposable {
     public event Action<VpnState>? StateChanged;
     public event Action<string>? Log;
 
-    public RalmeBex.Core.Models.SplitTunnelConfig? SplitTunnel { get; set; }
+    public SplitTunnelConfig? SplitTunnel { get; set; }
     public bool KillSwitch { get; set; }
     public VpnState State { get; private set; } = VpnState.Disconnected;
     public ServerProfile? Current { get; private set; }

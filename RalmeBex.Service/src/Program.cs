@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Hosting;
-using RalmeBex.Service;
 
 namespace RalmeBex.Service;
 

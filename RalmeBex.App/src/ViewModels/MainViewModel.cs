@@ -95,8 +95,8 @@ public sealed class MainViewModel : ObservableObject
     public RelayCommand CheckUpdateCommand { get; }
     public RelayCommand InstallUpdateCommand { get; }
 
-    private static readonly System.Version AppVersion =
-        Assembly.GetEntryAssembly()?.GetName().Version ?? new System.Version(0, 0, 0);
+    private static readonly Version AppVersion =
+        Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0, 0);
     private static readonly string[] AllowedSubscriptionDomains = ["provider-one.example", "provider-two.example"];
 
     /// <summary>Список разрешённых доменов подписки для сообщений в UI.</summary>
@@ -216,7 +216,7 @@ public sealed class MainViewModel : ObservableObject
         var lastId = _config.SelectedServerId;
         if (lastId != null)
         {
-            var match = System.Linq.Enumerable.FirstOrDefault(Servers, s => s.Profile.Id == lastId);
+            var match = Servers.FirstOrDefault(s => s.Profile.Id == lastId);
             // The saved server is restored only if it is still present and selectable. Otherwise the
             // choice made during the refresh stays.
             if (match != null && match.IsSelectable) SelectedServer = match;
@@ -586,7 +586,7 @@ public sealed class MainViewModel : ObservableObject
     public event Action? ExitRequested;
 
     /// <summary>Версия в виде Major.Minor.Build для сообщений.</summary>
-    private static string Short(System.Version v) => $"{v.Major}.{v.Minor}.{v.Build}";
+    private static string Short(Version v) => $"{v.Major}.{v.Minor}.{v.Build}";
 
     private async Task CheckForUpdatesAsync(bool silent)
     {
@@ -641,7 +641,7 @@ public sealed class MainViewModel : ObservableObject
             var installerPath = await checker.DownloadInstallerAsync(pending, progress);
             UpdateStatusText = "Установка обновления…";
             // Тихая установка поверх текущей версии.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(installerPath)
+            Process.Start(new ProcessStartInfo(installerPath)
             {
                 UseShellExecute = true,
                 Arguments = "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART",
@@ -1063,7 +1063,7 @@ public sealed class MainViewModel : ObservableObject
             {
                 try
                 {
-                    AppendLog("[i] Обновляю подписку: " + RalmeBex.Core.Util.Redact.Url(entry.Url));
+                    AppendLog("[i] Обновляю подписку: " + Redact.Url(entry.Url));
 
                     SubscriptionResult result;
                     // A stored User-Agent is used as is. Only entries without one go through
@@ -1103,7 +1103,7 @@ public sealed class MainViewModel : ObservableObject
                 }
                 catch (Exception ex)
                 {
-                    AppendLog("[!] Ошибка подписки " + RalmeBex.Core.Util.Redact.Url(entry.Url) + ": " + ex.Message);
+                    AppendLog("[!] Ошибка подписки " + Redact.Url(entry.Url) + ": " + ex.Message);
                 }
             }
 

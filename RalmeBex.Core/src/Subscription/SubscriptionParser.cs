@@ -175,7 +175,7 @@ internal static class XrayJsonServer
                 if (tls.TryGetProperty("allowInsecure", out var ai) && ai.ValueKind == JsonValueKind.True)
                     p.AllowInsecure = true;
                 if (tls.TryGetProperty("alpn", out var alpn) && alpn.ValueKind == JsonValueKind.Array)
-                    p.Alpn = string.Join(",", System.Linq.Enumerable.Select(alpn.EnumerateArray(), a => a.GetString()!));
+                    p.Alpn = string.Join(",", alpn.EnumerateArray().Select(a => a.GetString()!));
             }
         }
 
