@@ -81,8 +81,7 @@ public sealed class ConnectivityVerifier : IDisposable
             {
                 return null;
             }
-            try { await Task.Delay(400, ct); }
-            catch (OperationCanceledException) { throw; }
+            await Task.Delay(400, ct);
             // The proxy address is re-queried only while unknown. Once found it is kept, so a
             // later change of proxy egress is not seen.
             if (vpnIp == null)
@@ -114,8 +113,7 @@ public sealed class ConnectivityVerifier : IDisposable
                 return null;
             }
             log?.Invoke("[verify] сервер пока не отвечает — пробую ещё раз…");
-            try { await Task.Delay(500, ct); }
-            catch (OperationCanceledException) { throw; }
+            await Task.Delay(500, ct);
         }
     }
 
