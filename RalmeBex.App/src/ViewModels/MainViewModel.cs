@@ -780,7 +780,7 @@ public sealed class MainViewModel : ObservableObject
                 // Remember the active mode before switching to All (index 0), so it can be
                 // restored later.
                 _config.SplitTunnel.LastActiveMode = _config.SplitTunnel.Mode;
-                SplitModeIndex = 0;
+                SplitModeIndex = (int)SplitTunnelMode.All;
             }
         }
     }

@@ -144,8 +144,8 @@ public sealed class SubscriptionClient : IDisposable
         if (TryHeader(resp, "support-url", out var su)) info.SupportUrl = su;
         if (TryHeader(resp, "profile-web-page-url", out var wp)) info.WebPageUrl = wp;
 
-        if (TryHeader(resp, "profile-update-interval", out var ui2) &&
-            int.TryParse(ui2.Trim(), out var hours))
+        if (TryHeader(resp, "profile-update-interval", out var interval) &&
+            int.TryParse(interval.Trim(), out var hours))
             info.UpdateIntervalHours = hours;
     }
 
